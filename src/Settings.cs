@@ -144,6 +144,8 @@ namespace BbSync
                 RegKey.SetValue("BlackboardUsername", NewSettings.BlackboardUsername);
                 RegKey.SetValue("BlackboardPassword", Convert.ToBase64String(Encoding.ASCII.GetBytes(NewSettings.BlackboardPassword)));
 
+                RegKey.DeleteSubKey("Courses");
+                RegKey.CreateSubKey("Courses");
                 IDictionaryEnumerator coursesEnumerator = NewSettings.SyncCourses.GetEnumerator();
                 while (coursesEnumerator.MoveNext())
                 {

@@ -26,7 +26,7 @@ namespace BbSync.API
                 // Get session id cookie
                 string strResponse = BbGetRequest(BlackboardUrl + "login/");
                 this.BlackboardUrl = BlackboardUrl;
-                this.SyncDir = SyncDir;
+                this.SyncDir = SyncDir.EndsWith(@"\") ? SyncDir : SyncDir + @"\";
                 this.FastSync = FastSync;
             }
             catch

@@ -15,4 +15,8 @@ namespace BbSync.API
 		}
 	}
 
+	/// <summary>
+	/// Delegate for the DownloadFile event
+	/// </summary>
+	public delegate void DownloadFileHandler(object sender, DownloadFileEventArgs e);
 }
