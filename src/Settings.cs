@@ -46,6 +46,7 @@ namespace BbSync
             try
             {
                 SettingsContainer setCon = new SettingsContainer();
+                RegKey.Close();
                 RegKey = Registry.CurrentUser.OpenSubKey(KeyName);
 
 				if (RegKey.GetValue("SyncDirectory") == null)
@@ -64,7 +65,7 @@ namespace BbSync
 
                 if (RegKey.GetValue("BlackboardPassword") != null)
                 {
-                    setCon.BlackboardPassword = System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(RegKey.GetValue("BlackboardPassword").ToString()));
+                    setCon.BlackboardPassword = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(RegKey.GetValue("BlackboardPassword").ToString()));
                 }
 
                 if (RegKey.GetValue("BlackboardUsername") != null)
@@ -135,6 +136,7 @@ namespace BbSync
 		{
             try
             {
+                RegKey.Close();
                 RegKey = Registry.CurrentUser.OpenSubKey(KeyName, true);
                 RegKey.SetValue("SyncOnLoad", NewSettings.SyncOnLoad);
                 RegKey.SetValue("FastSync", NewSettings.FastSync);
@@ -142,15 +144,17 @@ namespace BbSync
                 RegKey.SetValue("SyncDirectory", NewSettings.SyncDirectory);
                 RegKey.SetValue("BlackboardBaseDir", NewSettings.BlackboardBaseDir);
                 RegKey.SetValue("BlackboardUsername", NewSettings.BlackboardUsername);
-                RegKey.SetValue("BlackboardPassword", Convert.ToBase64String(Encoding.ASCII.GetBytes(NewSettings.BlackboardPassword)));
+                RegKey.SetValue("BlackboardPassword", Convert.ToBase64String(Encoding.UTF8.GetBytes(NewSettings.BlackboardPassword)));
 
                 RegKey.DeleteSubKey("Courses");
-                RegKey.CreateSubKey("Courses");
+                RegistryKey oCoursesKey = RegKey.CreateSubKey("Courses");
                 IDictionaryEnumerator coursesEnumerator = NewSettings.SyncCourses.GetEnumerator();
                 while (coursesEnumerator.MoveNext())
                 {
-                    RegKey.OpenSubKey("Courses", true).SetValue(coursesEnumerator.Key.ToString(), coursesEnumerator.Value.ToString());
+                    oCoursesKey.SetValue(coursesEnumerator.Key.ToString(), coursesEnumerator.Value.ToString());
                 }
+                oCoursesKey.Close();
+                RegKey.Close();
                 RegKey = Registry.CurrentUser.OpenSubKey(KeyName);
 
                 return true;

@@ -48,9 +48,9 @@ namespace BbSync.API
                     "&new_loc=" +
                     "&auth_type=" +
                     "&one_time_token=" +
-                    "&encoded_pw=" + Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(PassWord)) +
-                    "&encoded_pw_unicode=" + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(PassWord)) +
-                    "&user_id=" + UserName +
+                    "&encoded_pw=" + Uri.EscapeDataString(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(PassWord))) +
+                    "&encoded_pw_unicode=" + Uri.EscapeDataString(Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(PassWord))) +
+                    "&user_id=" + Uri.EscapeDataString(UserName) +
                     "&password=";
 
                 HttpWebRequest objRequest = (HttpWebRequest)HttpWebRequest.Create(BlackboardUrl + "login/");
@@ -294,14 +294,14 @@ namespace BbSync.API
                 // File needs to be downloaded. Raise an event to update the view.
                 OnDownloadFile(new DownloadFileEventArgs(Path.GetFileName(oResponse.ResponseUri.LocalPath)));
 
-                // Create temp file
-                string strTempFile = Path.GetTempFileName();
-                FileStream fsOutputStream = new FileStream(strTempFile, FileMode.Create, FileAccess.Write, FileShare.None);
-
                 HttpWebRequest objRequest = (HttpWebRequest)HttpWebRequest.Create(Url);
                 objRequest.CookieContainer = oCookies;
                 HttpWebResponse oDataResponse = (HttpWebResponse)objRequest.GetResponse();
                 BinaryReader oStreamReader = new BinaryReader(oDataResponse.GetResponseStream());
+
+                // Create temp file
+                string strTempFile = Path.GetTempFileName();
+                FileStream fsOutputStream = new FileStream(strTempFile, FileMode.Create, FileAccess.Write, FileShare.None);
 
                 // Read file data into temp file
                 int intLength; byte[] buffer = new byte[2048];
@@ -328,6 +328,7 @@ namespace BbSync.API
                     // File not found, do nothing
                     return;
                 }
+                throw;
             }
             catch
             {

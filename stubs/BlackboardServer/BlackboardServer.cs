@@ -49,7 +49,16 @@ namespace Stubs
 			{
 				while (true)
 				{
-					HttpListenerContext oContext = oListener.GetContext();
+					HttpListenerContext oContext;
+					try
+					{
+						oContext = oListener.GetContext();
+					}
+					catch (HttpListenerException)
+					{
+						// Stopped
+						return;
+					}
 					try
 					{
 						Answer(oContext);
@@ -62,6 +71,14 @@ namespace Stubs
 			});
 			oThread.IsBackground = true;
 			oThread.Start();
+		}
+
+		/// <summary>
+		/// Stop listening, as a server that goes down
+		/// </summary>
+		public void Stop()
+		{
+			oListener.Stop();
 		}
 
 		/// <summary>
@@ -173,7 +190,7 @@ namespace Stubs
 			{
 				if (strPair.StartsWith(strName + "="))
 				{
-					return Uri.UnescapeDataString(strPair.Substring(strName.Length + 1));
+					return WebUtility.UrlDecode(strPair.Substring(strName.Length + 1));
 				}
 			}
 			return null;

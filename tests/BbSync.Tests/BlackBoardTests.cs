@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
 using BbSync.API;
 using Xunit;
 
@@ -16,6 +17,10 @@ namespace BbSync.Tests
 		{
 			Assert.True(new BlackBoard(oStub.Url, strSyncDir, false).Login("jdoe", "secret"));
 			Assert.False(new BlackBoard(oStub.Url, strSyncDir, false).Login("jdoe", "wrong"));
+
+			// Its Base64 form holds a plus
+			Stub oStubPlus = new Stub("se>cret");
+			Assert.True(new BlackBoard(oStubPlus.Url, strSyncDir, false).Login("jdoe", "se>cret"));
 		}
 
 		[Fact]
@@ -73,7 +78,7 @@ namespace BbSync.Tests
 		}
 
 		[Fact]
-		public void LinkToMissingFileIsSkipped()
+		public void LinkToMissingFileIsSkippedButFailedDownloadFailsTheSync()
 		{
 			File.WriteAllText(Path.Combine(oStub.Folder, "courses", "CS101 Intro", "Broken.url"), "/courses/CS101%20Intro/gone.txt");
 			BlackBoard oBlackBoard = new BlackBoard(oStub.Url, strSyncDir, false);
@@ -81,6 +86,10 @@ namespace BbSync.Tests
 			oBlackBoard.Sync("CS101%20Intro", "CS101 Intro");
 			Assert.True(File.Exists(Path.Combine(strSyncDir, "CS101 Intro", "syllabus.txt")));
 			Assert.False(File.Exists(Path.Combine(strSyncDir, "CS101 Intro", "gone.txt")));
+
+			// The server goes down after the file's headers came
+			oBlackBoard.DownloadFile += delegate (object sender, DownloadFileEventArgs e) { oStub.Server.Stop(); };
+			Assert.Throws<WebException>(delegate { oBlackBoard.Sync("MA201%20Algebra", "MA201 Algebra"); });
 		}
 	}
 }

@@ -11,14 +11,15 @@ using Xunit;
 namespace BbSync.Tests
 {
 	/// <summary>
-	/// The stand-in server on a free port, serving a fresh copy of its sample folder (user jdoe, password secret)
+	/// The stand-in server on a free port, serving a fresh copy of its sample folder (user jdoe, password secret unless given)
 	/// </summary>
 	class Stub
 	{
 		public readonly string Folder = NewDir();
 		public readonly string Url;
+		public readonly BlackboardServer Server;
 
-		public Stub()
+		public Stub(string strPassword = "secret")
 		{
 			string strSample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/BlackboardServer/sample");
 			foreach (string strFile in Directory.GetFiles(strSample, "*", SearchOption.AllDirectories))
@@ -31,7 +32,8 @@ namespace BbSync.Tests
 			oPort.Start();
 			int intPort = ((IPEndPoint)oPort.LocalEndpoint).Port;
 			oPort.Stop();
-			new BlackboardServer(intPort, Folder, "jdoe", "secret").Start();
+			Server = new BlackboardServer(intPort, Folder, "jdoe", strPassword);
+			Server.Start();
 			Url = "http://127.0.0.1:" + intPort + "/webapps/";
 		}
 
