@@ -113,11 +113,13 @@ namespace BbSync
                 Hashtable htCourses = new Hashtable();
 
                 // Iterate all saved courses
-                string[] strKeys = RegKey.OpenSubKey("Courses").GetValueNames();
+                RegistryKey oCoursesKey = RegKey.OpenSubKey("Courses");
+                string[] strKeys = oCoursesKey.GetValueNames();
                 foreach (string key in strKeys)
                 {
-                    htCourses.Add(key, RegKey.OpenSubKey("Courses").GetValue(key));
+                    htCourses.Add(key, oCoursesKey.GetValue(key));
                 }
+                oCoursesKey.Close();
 
                 setCon.SyncCourses = htCourses;
 
