@@ -24,7 +24,7 @@ namespace BbSync.API
             try
             {
                 // Get session id cookie
-                string strResponse = BbGetRequest(BlackboardUrl + "login/");
+                BbGetRequest(BlackboardUrl + "login/");
                 this.BlackboardUrl = BlackboardUrl;
                 this.SyncDir = SyncDir.EndsWith(@"\") ? SyncDir : SyncDir + @"\";
                 this.FastSync = FastSync;
@@ -67,7 +67,7 @@ namespace BbSync.API
 
                 HttpWebResponse objResponse = (HttpWebResponse)objRequest.GetResponse();
                 StreamReader objStreamReader = new StreamReader(objResponse.GetResponseStream());
-                string strHtml = objStreamReader.ReadToEnd();
+                objStreamReader.ReadToEnd();
                 objStreamReader.Close();
                 objResponse.Close();
 
@@ -153,7 +153,6 @@ namespace BbSync.API
                 foreach (Match oFileMatch in oFileMatches)
                 {
                     string strFileUrl = oFileMatch.Groups["file_url"].Value;
-                    string strFileName = oFileMatch.Groups["file_name"].Value;
                     Directory.CreateDirectory(strTargetDir);
                     BbDownloadFile(ExtractDocumentRoot(BlackboardUrl) + strFileUrl, strTargetDir, true);
                 }
@@ -271,9 +270,6 @@ namespace BbSync.API
                         return;
                     }
                 }
-
-                // Get content size
-                long intContentSize = oResponse.ContentLength;
 
                 // Get file path
                 string strFilePath2 = TargetDir + Path.GetFileName(oResponse.ResponseUri.LocalPath);
