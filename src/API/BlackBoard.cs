@@ -272,13 +272,13 @@ namespace BbSync.API
                 }
 
                 // Get file path
-                string strFilePath2 = TargetDir + Path.GetFileName(oResponse.ResponseUri.LocalPath);
+                string strTargetPath = TargetDir + Path.GetFileName(oResponse.ResponseUri.LocalPath);
 
                 // Check if file already exists and is up to date
-                if (File.Exists(strFilePath2))
+                if (File.Exists(strTargetPath))
                 {
                     // Get file date
-                    DateTime oFileTime = File.GetLastWriteTime(strFilePath2);
+                    DateTime oFileTime = File.GetLastWriteTime(strTargetPath);
 
                     if (oFileTime >= oResponse.LastModified)
                     {
@@ -310,12 +310,12 @@ namespace BbSync.API
                 oStreamReader.Close();
                 oDataResponse.Close();
                 fsOutputStream.Close();
-                if (File.Exists(strFilePath2))
+                if (File.Exists(strTargetPath))
                 {
-                    File.Delete(strFilePath2);
+                    File.Delete(strTargetPath);
                 }
-                File.Move(strTempFile, strFilePath2);
-                File.SetLastWriteTime(strFilePath2, oDataResponse.LastModified);
+                File.Move(strTempFile, strTargetPath);
+                File.SetLastWriteTime(strTargetPath, oDataResponse.LastModified);
             }
             catch (WebException oWe)
             {
